@@ -25,7 +25,7 @@ public class DriverTests
 	// Creates the driver the way the controller does; fresh starts without a saved state.
 	private DriverController Create(string driverId, bool fresh = true, string dataDir = null)
 	{
-		if (fresh)
+		if (fresh && File.Exists(StateFile(driverId)))
 			File.Delete(StateFile(driverId));
 		DriverController controller = new GenericUITileV2EntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs(driverId, dataDir ?? DataDir));
 		controller.Entity.PropertiesChanged += changes => _changes.Add(changes);
