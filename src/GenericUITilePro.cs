@@ -40,8 +40,8 @@ namespace GenericUITileV2
 		private const LogEntryLevel FallbackLogLevel = (LogEntryLevel)1000;
 
 		// Value types of the boolean "state" command parameter.
-		private const DriverEntityValueType BoolValueType = (DriverEntityValueType)1;
-		private const DriverEntityValueType NoElementValueType = default(DriverEntityValueType);
+		private const DriverEntityValueType BoolValueType = DriverEntityValueType.Boolean;
+		private const DriverEntityValueType NoElementValueType = DriverEntityValueType.None;
 
 		private const string Base32Alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
 
@@ -571,7 +571,7 @@ namespace GenericUITileV2
 		{
 			try
 			{
-				if ((int)action <= 1)
+				if (action <= DataDrivenConfigurationController.ApplyConfigurationAction.Apply)
 				{
 					bool firstApply = !_initialized;
 					bool titleChanged = false;
