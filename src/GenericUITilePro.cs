@@ -834,14 +834,12 @@ namespace GenericUITileV2
 		{
 			try
 			{
-				DriverImplementationResources resources;
-				resources = DriverImplementationResources.FromCreationArgs(args, typeof(GenericUITileV2EntryPoint));
+				DriverImplementationResources resources = DriverImplementationResources.FromCreationArgs(args, typeof(GenericUITileV2EntryPoint));
 
-				GenericUITileV2Entity controller;
-				controller = new GenericUITileV2Entity(args, resources);
+				GenericUITileV2Entity entity = new GenericUITileV2Entity(args, resources);
 				// The configuration controller built in the entity constructor is handed to the
 				// wrapper so configuration is routed to ApplyConfigurationItems.
-				return new DispatchingDeviceController(new ConfigurableDriverEntity(controller.ControllerId, controller, controller.ConfigurationController), args, null);
+				return new DispatchingDeviceController(new ConfigurableDriverEntity(entity.ControllerId, entity, entity.ConfigurationController), args, null);
 			}
 			catch (Exception e)
 			{
